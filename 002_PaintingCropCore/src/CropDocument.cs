@@ -5,12 +5,6 @@ using PaintingCrop.Core.Detect;
 
 namespace PaintingCrop.Core;
 
-public enum CropMode
-{
-    Rectangular,
-    OddShape
-}
-
 /// <summary>
 /// Orchestrates one open image: runs the right detector for the mode, applies ±5° fine
 /// rotation on top of the suggested deskew, undo, and produces the export files.
@@ -127,11 +121,14 @@ public sealed class CropDocument : IDisposable
     {
         // The clamp applies only to the user part; the total rotation can go past ±5° when the
         // detected deskew is nonzero.
+        // A change is undoable; the slider's echo of an unchanged value adds no step.
+        if (Math.Clamp(degrees, -5, 5) != FineTune) PushUndo();
         FineTune = Math.Clamp(degrees, -5, 5);
     }
 
     public void ResetRotation()
     {
+        if (Rotation != 0) PushUndo();
         DetectedDeskew = 0;
         FineTune = 0;
     }
@@ -196,7 +193,7 @@ public sealed class CropDocument : IDisposable
     public ExportFiles ExportWithFrame(string? outputDirectory = null)
     {
         if (Mode == CropMode.OddShape)
-            return ExportOdd(Mask, Naming.WithFrame(Source.Stem, ExportFormat.Png), outputDirectory);
+            return ExportOdd(Mask, Naming.WithFrame(Source.Stem, EffectiveFormat(needsAlpha: false)), outputDirectory);
 
         if (Outer is null) throw new InvalidOperationException("No frame quad. Draw the four corners first.");
 
@@ -207,7 +204,7 @@ public sealed class CropDocument : IDisposable
     public ExportFiles ExportPaintingOnly(string? outputDirectory = null)
     {
         if (Mode == CropMode.OddShape)
-            return ExportOdd(InnerMask ?? Mask, Naming.PaintingOnly(Source.Stem, ExportFormat.Png), outputDirectory);
+            return ExportOdd(InnerMask ?? Mask, Naming.PaintingOnly(Source.Stem, EffectiveFormat(needsAlpha: false)), outputDirectory);
 
         if (Inner is null) throw new InvalidOperationException("No inner quad. Drag the painting corners first.");
 

@@ -2,8 +2,6 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace PaintingCrop.Core;
 
-public enum FillKind { Transparent, Black, White, Custom }
-
 /// <summary>
 /// Fill spec used when rotation expands the canvas beyond the original.
 /// </summary>
