@@ -197,7 +197,7 @@ public partial class MainPage : ContentPage
 
             // The perspective question is asked only for rectangular framing, since the odd-shape
             // mode uses a mask rather than four corners.
-            if (_doc.StrongPerspective && _doc.Mode == CropMode.RectangularFramed)
+            if (_doc.StrongPerspective && _doc.Mode == CropMode.Rectangular)
             {
                 await AskPerspectiveAsync();
             }
@@ -251,7 +251,7 @@ public partial class MainPage : ContentPage
             return;
         }
 
-        _doc.Mode = ModePicker.SelectedIndex == 1 ? CropMode.OddShape : CropMode.RectangularFramed;
+        _doc.Mode = ModePicker.SelectedIndex == 1 ? CropMode.OddShape : CropMode.Rectangular;
         _doc.TrueRectangleStretch = StretchSwitch.IsToggled;
         _doc.HardMask = HardMaskSwitch.IsToggled;
     }
