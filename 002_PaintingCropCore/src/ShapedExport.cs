@@ -1,5 +1,6 @@
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using PaintingCrop.Core.Detect;
 
 namespace PaintingCrop.Core;
 
@@ -33,11 +34,16 @@ public static class ShapedExport
                 maskBytes[y * b.Width + x] = on ? (byte)255 : (byte)0;
             }
 
-        SliverFill.SealMaskFringe(dest, b.Width, b.Height, mask, b, src, sw, OutsideMedian(src, sw, source.Height, mask, b));
+        // The colour just outside the mask: the median of the off pixels that touch it.
+        var ring = mask.Clone();
+        ring.Dilate(1);
+        for (int i = 0; i < ring.Data.Length; i++)
+            if (mask.Data[i] != 0) ring.Data[i] = 0;
+        var outsideHint = ColorMath.MedianOfMask(source, ring, stride: 1);
+        SliverFill.SealMaskFringe(dest, b.Width, b.Height, mask, b, src, sw, outsideHint);
 
         if (!hardMask)
         {
-            var soft = (Rgba32[])dest.Clone();
             for (int y = 0; y < b.Height; y++)
                 for (int x = 0; x < b.Width; x++)
                 {
@@ -48,9 +54,8 @@ public static class ShapedExport
                     for (int dy = -1; dy <= 1; dy++)
                         for (int dx = -1; dx <= 1; dx++)
                             if (mask.IsOn(b.X + x + dx, b.Y + y + dy)) on++;
-                    if (on < 9) soft[y * b.Width + x] = Blend(dest[y * b.Width + x], bg, on / 9f);
+                    if (on < 9) dest[y * b.Width + x] = Blend(dest[y * b.Width + x], bg, on / 9f);
                 }
-            dest = soft;
         }
 
         return new Result(
@@ -68,30 +73,5 @@ public static class ShapedExport
         if (a <= 0) return fill;
         byte Mix(byte pc, byte fc) => (byte)Math.Clamp((int)Math.Round((pc * pa + fc * fa) / a), 0, 255);
         return new Rgba32(Mix(p.R, fill.R), Mix(p.G, fill.G), Mix(p.B, fill.B), (byte)Math.Round(a * 255));
-    }
-
-    /// <summary>Per-channel median of the off pixels touching the mask, the colour just outside it.</summary>
-    private static Rgba32 OutsideMedian(Rgba32[] src, int w, int h, Mask2D mask, IntRect b)
-    {
-        var rs = new List<byte>();
-        var gs = new List<byte>();
-        var bs = new List<byte>();
-        for (int y = Math.Max(0, b.Y - 1); y < Math.Min(h, b.Bottom + 1); y++)
-            for (int x = Math.Max(0, b.X - 1); x < Math.Min(w, b.Right + 1); x++)
-            {
-                if (mask.IsOn(x, y)) continue;
-                if (!mask.IsOn(x - 1, y) && !mask.IsOn(x + 1, y) && !mask.IsOn(x, y - 1) && !mask.IsOn(x, y + 1)) continue;
-                var p = src[y * w + x];
-                rs.Add(p.R);
-                gs.Add(p.G);
-                bs.Add(p.B);
-            }
-
-        if (rs.Count == 0) return new Rgba32(0, 0, 0, 255);
-        rs.Sort();
-        gs.Sort();
-        bs.Sort();
-        int m = rs.Count / 2;
-        return new Rgba32(rs[m], gs[m], bs[m], 255);
     }
 }
