@@ -112,7 +112,8 @@ public static class Hull
         return new Quad(Enumerable.Range(0, 4).Select(i => c[(first + i) % 4]).ToArray());
     }
 
-    private static double SignedArea(IReadOnlyList<PointD> points)
+    /// <summary>Shoelace sum; with y down, positive when the points run clockwise on screen.</summary>
+    internal static double SignedArea(IReadOnlyList<PointD> points)
     {
         double s = 0;
         for (int i = 0; i < points.Count; i++)

@@ -36,7 +36,7 @@ public sealed class Quad
         var d = (b - a).Normalized();
         // With y down, a positive shoelace sum means the corners run clockwise on screen, and the
         // inside then lies to the right of each edge: (-dy, dx).
-        return SignedArea() >= 0 ? new PointD(-d.Y, d.X) : new PointD(d.Y, -d.X);
+        return Hull.SignedArea(_corners) >= 0 ? new PointD(-d.Y, d.X) : new PointD(d.Y, -d.X);
     }
 
     /// <summary>Even-odd ray test, so a quad dragged into a bow tie still answers.</summary>
@@ -74,7 +74,7 @@ public sealed class Quad
         return best;
     }
 
-    public double Area => Math.Abs(SignedArea());
+    public double Area => Hull.PolygonArea(_corners);
 
     public PointD Center => new(_corners.Average(c => c.X), _corners.Average(c => c.Y));
 
@@ -126,13 +126,5 @@ public sealed class Quad
         double right = Math.Atan2(-(br.X - tr.X), br.Y - tr.Y);
         double left = Math.Atan2(-(bl.X - tl.X), bl.Y - tl.Y);
         return -(top + bottom + right + left) / 4 * 180 / Math.PI;
-    }
-
-    private double SignedArea()
-    {
-        double s = 0;
-        for (int i = 0; i < 4; i++)
-            s += _corners[i].Cross(_corners[(i + 1) % 4]);
-        return s / 2;
     }
 }
