@@ -197,12 +197,10 @@ public static class BorderFlood
             Bs.Add(lab[i].B);
         }
 
-        Ls.Sort();
-        As.Sort();
-        Bs.Sort();
-        // Medians are taken per channel after separate sorts, so the entries at index i no longer
-        // belong to the same pixel; the filter at 424 compares mixed values.
-        var wall = (Ls[Ls.Count / 2], As[As.Count / 2], Bs[Bs.Count / 2]);
+        // Medians are taken per channel from sorted copies, so the lists keep each pixel's three
+        // channels at the same index for the filter below.
+        var wall = (Ls.Order().ElementAt(Ls.Count / 2), As.Order().ElementAt(As.Count / 2),
+            Bs.Order().ElementAt(Bs.Count / 2));
 
         var inL = new List<float>();
         var inA = new List<float>();

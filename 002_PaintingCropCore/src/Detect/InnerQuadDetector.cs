@@ -61,10 +61,15 @@ public static class InnerQuadDetector
                 var pre = (bg[d - 2] + bg[d - 1]) * 0.5;
                 var post = (bg[d] + bg[d + 1]) * 0.5;
                 // The mean RGB distance must rise by more than 14 and exceed 22. The loop keeps
-                // overwriting, so the deepest match wins, not the first.
+                // overwriting through the first rise, so its deepest depth wins, and stops when that
+                // rise ends, since later rises lie inside the artwork.
                 if (post - pre > 14 && post > 22)
                 {
                     transition = d;
+                }
+                else if (transition >= 0)
+                {
+                    break;
                 }
             }
             if (transition < 0) { inset[i] = 1; continue; }

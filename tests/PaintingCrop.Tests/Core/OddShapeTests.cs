@@ -1,4 +1,5 @@
 using PaintingCrop.Core;
+using PaintingCrop.Core.Detect;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 
@@ -67,6 +68,16 @@ public class OddShapeTests
                 Assert.True(edge, $"partial alpha inside at {x},{y}");
             }
         Assert.True(partial > 0);
+    }
+
+    [Fact]
+    public void Lab_flood_finds_the_wall_when_other_colours_line_two_edges()
+    {
+        // An orange strip along the top and a dark one along the bottom outnumber neither the wall
+        // nor each other, so only whole border pixels give the wall colour back.
+        using var photo = Scenes.Draw(400, 300, (Scenes.Box(0, 0, 400, 4, 0), new Rgba32(240, 120, 60)),
+            (Scenes.Box(0, 296, 400, 300, 0), new Rgba32(60, 55, 50)), (Scenes.Box(100, 80, 300, 220, 0), Scenes.Paint));
+        Assert.Equal(new IntRect(100, 80, 200, 140), BorderFlood.LabForeground(photo, 16).Bounds());
     }
 
     [Fact]
