@@ -33,7 +33,7 @@ public sealed class CropDocument : IDisposable
     /// </summary>
     public bool UsePerspectiveFlatten { get; set; }
 
-    public bool TrueRectangleStretch { get; set; } = true;
+    public bool TrueRectangleStretch { get; set; }
 
     /// <summary>0 sure, 1 confused.</summary>
     public double Confidence { get; private set; }
@@ -230,7 +230,10 @@ public sealed class CropDocument : IDisposable
         var bounds = mask.Bounds();
         if (bounds.IsEmpty) throw new InvalidOperationException("No silhouette. Tap the painting or brush it.");
 
-        var shaped = ShapedExport.Export(Source.Pixels, mask, fill ?? FillSpec.Black, HardMask);
+        // Rotation applies to shaped files too, so the mask turns with the pixels.
+        using var deskewed = ApplyRotation(out var map);
+        var shaped = ShapedExport.Export(deskewed, MapMask(mask, map, deskewed.Width, deskewed.Height),
+            fill ?? FillSpec.Black, HardMask);
         try
         {
             // Files go next to the source file. If the image has no path, they go to the working
@@ -272,8 +275,7 @@ public sealed class CropDocument : IDisposable
 
         Image<Rgba32> output;
         // Both flags take the homography path, which works on the unrotated source, so Rotation
-        // has no effect there. Because TrueRectangleStretch defaults to true, the rotated
-        // bounding-box crop runs only when both flags are off.
+        // has no effect there. Both default to off, so the rotated bounding-box crop is the default.
         if (TrueRectangleStretch || UsePerspectiveFlatten)
         {
             // True-rectangle stretch + full perspective flatten both need the raw

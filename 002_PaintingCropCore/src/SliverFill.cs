@@ -31,6 +31,8 @@ public static class SliverFill
         var edgeFix = new Rgba32[4];
         for (int e = 0; e < 4; e++)
             edgeFix[e] = SampleInsideEdge(buf, w, h, localQuad, e);
+        // The wall is sampled before the first pass too, while the corner patches still show it.
+        var wall = SampleCorners(buf, w, h);
 
         int band = Math.Max(1, fringe);
         for (int y = 0; y < h; y++)
@@ -49,9 +51,6 @@ public static class SliverFill
             }
         }
 
-        // Sampled after the first pass, so the corner patches already hold the edge colours and
-        // the "wall" found here is what the first pass left behind.
-        var wall = SampleCorners(buf, w, h);
         // Corner zone is at least fringe + 6 pixels and grows with the image: for a 2000 x 1600
         // crop it is max(8, 40) = 40.
         int cornerMax = Math.Max(fringe + 6, Math.Min(w, h) / 40);

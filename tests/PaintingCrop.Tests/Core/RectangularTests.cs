@@ -25,7 +25,10 @@ public class RectangularTests
     public void Detect_puts_outer_on_the_frame_and_inner_on_the_painting_and_crops_keep_the_pixels()
     {
         var dir = Scenes.TempDir();
-        using var doc = CropDocument.Open(Scenes.Save(Scenes.Framed(), dir, "wall.png"));
+        // A white motif inside the painting is a second colour edge that the inner quad must not take.
+        var photo = Scenes.Draw(400, 300, (Scenes.Box(80, 60, 320, 240, 0), Scenes.Frame),
+            (Scenes.Box(100, 80, 300, 220, 0), Scenes.Paint), (Scenes.Box(150, 120, 250, 180, 0), new Rgba32(255, 255, 255)));
+        using var doc = CropDocument.Open(Scenes.Save(photo, dir, "wall.png"));
         doc.Detect();
 
         Assert.False(doc.NeedsUserQuad);
@@ -38,7 +41,7 @@ public class RectangularTests
             Near(painting[i], doc.Inner!.Corners[i], 4);
         }
 
-        doc.TrueRectangleStretch = false;
+        // Crop only is the default, so the exports hold the photo's own pixels.
         var framed = doc.ExportWithFrame();
         var clean = doc.ExportPaintingOnly();
         Assert.Equal(dir, Path.GetDirectoryName(framed.ImagePath));
@@ -54,7 +57,6 @@ public class RectangularTests
         doc.Detect();
         Assert.InRange(doc.DetectedDeskew, -3.5, -2.5);
 
-        doc.TrueRectangleStretch = false;
         using var painting = Image.Load<Rgba32>(doc.ExportPaintingOnly().ImagePath);
         int w = painting.Width, h = painting.Height;
         foreach (var (x, y) in new[] { (w / 2, 0), (w / 2, h - 1), (0, h / 2), (w - 1, h / 2) })
@@ -80,7 +82,7 @@ public class RectangularTests
     }
 
     [Fact]
-    public void Rotation_fine_tune_is_clamped_to_five_degrees_over_the_deskew_and_undoes()
+    public void Rotation_fine_tune_is_clamped_to_five_degrees_over_the_deskew_undoes_and_turns_odd_shapes_too()
     {
         using var doc = CropDocument.Open(Scenes.Save(Scenes.Framed(3), Scenes.TempDir(), "turned.png"));
         doc.Detect();
@@ -96,5 +98,26 @@ public class RectangularTests
         Assert.True(doc.Undo());
         Assert.Equal(deskew, doc.Rotation, 6);
         Assert.False(doc.Undo());
+
+        // In odd-shape mode the fine tune alone levels the frame's silhouette.
+        doc.Mode = CropMode.OddShape;
+        doc.Detect();
+        doc.SetFineTune(deskew);
+        using var level = Image.Load<Rgba32>(doc.ExportShaped().ImagePath);
+        Assert.InRange(level.Width, 240, 248);
+    }
+
+    [Fact]
+    public void Sealing_a_crop_takes_the_wall_colour_from_its_corners_before_filling_them()
+    {
+        // A turned painting in its bounding box: the corners show wall, and a few wall pixels lie
+        // inside the quad, deeper than the fringe, near its top left corner.
+        PointD[] corners = [new(6, 0), new(60, 6), new(54, 60), new(0, 54)];
+        using var crop = Scenes.Draw(60, 60, (corners, Scenes.Paint));
+        crop[10, 4] = crop[11, 4] = crop[12, 4] = Scenes.Wall;
+
+        SliverFill.SealQuad(crop, new Quad(corners));
+        Assert.Equal(Scenes.Paint, crop[11, 4]);
+        Assert.Equal(Scenes.Paint, crop[0, 0]);
     }
 }
