@@ -537,6 +537,9 @@ public partial class MainPage : ContentPage
         _busy = true;
         _cts?.Dispose();
         _cts = new CancellationTokenSource();
+        // A mode change starts a detection on the same document, so the picker waits for the work
+        // to end.
+        ModePicker.IsEnabled = false;
         Progress.IsVisible = true;
         Progress.Progress = 0;
         CancelButton.IsVisible = true;
@@ -549,6 +552,7 @@ public partial class MainPage : ContentPage
     private void EndBusy()
     {
         _busy = false;
+        ModePicker.IsEnabled = true;
         Progress.IsVisible = false;
         CancelButton.IsVisible = false;
     }
