@@ -495,10 +495,10 @@ public static class BorderFlood
 
         var outline = Silhouette(fg);
         if (outline.Count < 8) return -1.0;
-        var hull = Hull.PolygonArea(Hull.Convex(outline));
+        var hullArea = Hull.PolygonArea(Hull.Convex(outline));
         int area = fg.CountOn();
         // Solidity is on-pixel count over convex hull area, capped at 1.
-        double solid = hull > 1 ? Math.Min(1.0, area / hull) : 0;
+        double solid = hullArea > 1 ? Math.Min(1.0, area / hullArea) : 0;
 
         int ccx = w / 2, ccy = h / 2;
         // Covering the image centre is weighted heavily: +1.6 versus -2.4, a swing of 4 that

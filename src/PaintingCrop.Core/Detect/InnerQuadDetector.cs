@@ -35,8 +35,8 @@ public static class InnerQuadDetector
             var samples = Math.Max(12, (int)(alongLen / 3));
             // The median at depths 2, 4 and 6 px inside the edge is the reference frame colour.
             var inColor = SampleMedian(pixels, w, h, a, dir, inward, alongLen, samples, 2, 6);
-            var bg = new double[(int)scanLen + 1];
-            for (var d = 0; d < bg.Length; d++)
+            var meanDistance = new double[(int)scanLen + 1];
+            for (var d = 0; d < meanDistance.Length; d++)
             {
                 var sum = 0.0;
                 var cnt = 0;
@@ -53,13 +53,13 @@ public static class InnerQuadDetector
                     sum += Math.Sqrt(ColorMath.Dist2(pixels[y * w + x], inColor));
                     cnt++;
                 }
-                bg[d] = cnt == 0 ? 0 : sum / cnt;
+                meanDistance[d] = cnt == 0 ? 0 : sum / cnt;
             }
             double transition = -1;
-            for (var d = (int)minInset; d < bg.Length - 2; d++)
+            for (var d = (int)minInset; d < meanDistance.Length - 2; d++)
             {
-                var pre = (bg[d - 2] + bg[d - 1]) * 0.5;
-                var post = (bg[d] + bg[d + 1]) * 0.5;
+                var pre = (meanDistance[d - 2] + meanDistance[d - 1]) * 0.5;
+                var post = (meanDistance[d] + meanDistance[d + 1]) * 0.5;
                 // The mean RGB distance must rise by more than 14 and exceed 22. The loop keeps
                 // overwriting through the first rise, so its deepest depth wins, and stops when that
                 // rise ends, since later rises lie inside the artwork.

@@ -15,51 +15,51 @@ public static class ShapeMasker
     /// </summary>
     public static Mask2D Auto(Image<Rgba32> image)
     {
-        var bf = BorderFlood.BestForeground(image);
+        var fg = BorderFlood.BestForeground(image);
 
-        bf = PreferPaintingNotWall(image, bf);
+        fg = PreferPaintingNotWall(image, fg);
 
         // A foreground whose bounds cover more than 82% of the frame is most likely the wall or
         // outer shell, so one layer is peeled before centering.
-        if (bf.Bounds().Area / (double)(image.Width * image.Height) > 0.82)
-            bf = BorderFlood.PeelOuterShell(image, bf);
+        if (fg.Bounds().Area / (double)(image.Width * image.Height) > 0.82)
+            fg = BorderFlood.PeelOuterShell(image, fg);
 
-        bf = BorderFlood.PickCentered(bf, image);
-        bf.Close(2);
-        bf = bf.LargestCenteredComponent();
+        fg = BorderFlood.PickCentered(fg, image);
+        fg.Close(2);
+        fg = fg.LargestCenteredComponent();
 
         // If cleanup shrank the mask below 4% of the frame, start over from the raw flood and skip
         // the wall and peel steps.
-        if (bf.CountOn() < image.Width * image.Height * 0.04)
-            bf = BorderFlood.BestForeground(image).LargestCenteredComponent();
+        if (fg.CountOn() < image.Width * image.Height * 0.04)
+            fg = BorderFlood.BestForeground(image).LargestCenteredComponent();
 
-        var hull = BorderFlood.Silhouette(bf);
+        var outline = BorderFlood.Silhouette(fg);
         // Fewer than 12 silhouette points give too rough a hull to fill, so the cleaned mask is
         // returned as is.
-        if (hull.Count < 12)
-            return bf;
+        if (outline.Count < 12)
+            return fg;
 
-        var poly = Hull.Convex(hull);
+        var poly = Hull.Convex(outline);
         if (poly.Count < 3)
-            return bf;
+            return fg;
 
         var filled = Mask2D.FillConvex(image.Width, image.Height, poly);
-        var area = bf.CountOn();
+        var area = fg.CountOn();
         var filledArea = filled.CountOn();
         var frameArea = image.Width * (double)image.Height;
         if (filledArea <= 0)
-            return bf;
+            return fg;
 
         // The convex fill is rejected if it adds more than 28% over the mask area (deep
         // concavities are real shape) or covers over 72% of the frame (likely wall).
         if (filledArea > area * 1.28)
-            return bf;
+            return fg;
         if (filledArea > frameArea * 0.72)
-            return bf;
+            return fg;
 
         // A fill that misses the image center is treated as a side object, not the painting.
         if (!filled.IsOn(image.Width / 2, image.Height / 2))
-            return bf;
+            return fg;
 
         return filled;
     }
@@ -194,13 +194,11 @@ public static class ShapeMasker
             bg.Data[i] = fg.Data[i] == 0 ? (byte)255 : (byte)0;
         var bgCenter = bg.LargestCenteredComponent();
         var bgCount = bgCenter.CountOn();
-        var fgCount = fg.CountOn();
         var bgFrac = bgCount / frame;
-        var fgFrac2 = fgCount / frame;
 
         // The inverted mask's centered part is used when it is mid-sized and smaller than the
         // foreground, which suggests the flood grabbed the wall.
-        if (bgFrac is > 0.08 and < 0.6 && bgCount > 0 && bgFrac < fgFrac2)
+        if (bgFrac is > 0.08 and < 0.6 && bgCount > 0 && bgFrac < fgFrac)
             return bgCenter;
 
         if (ColorLooksLikeWall(image, fg))
@@ -243,7 +241,7 @@ public static class ShapeMasker
 
         var mask = new Mask2D(w, h);
         var seen = new bool[w * h];
-        var q = new Stack<int>();
+        var stack = new Stack<int>();
         void Try(int x, int y)
         {
             // The uint casts reject negative and too-large coordinates in a single comparison.
@@ -253,16 +251,16 @@ public static class ShapeMasker
             if (seen[i])
                 return;
             seen[i] = true;
-            q.Push(i);
+            stack.Push(i);
         }
 
         var start = seedY * w + seedX;
-        q.Push(start);
+        stack.Push(start);
         seen[start] = true;
 
-        while (q.Count > 0)
+        while (stack.Count > 0)
         {
-            var i = q.Pop();
+            var i = stack.Pop();
             // Pixels are marked seen before their color is tested, so a rejected pixel is never
             // revisited and never spreads.
             if (ColorMath.Dist2(px[i], target) > colorDist2)
@@ -278,10 +276,10 @@ public static class ShapeMasker
 
         mask.Close(1);
         var best = mask.LargestComponent();
-        var hull = BorderFlood.Silhouette(best);
-        if (hull.Count >= 12)
+        var outline = BorderFlood.Silhouette(best);
+        if (outline.Count >= 12)
         {
-            var poly = Hull.Convex(hull);
+            var poly = Hull.Convex(outline);
             var filled = Mask2D.FillConvex(w, h, poly);
             // The convex fill is kept only if it grows the region by less than 60%.
             if (filled.CountOn() is > 0 && filled.CountOn() < best.CountOn() * 1.6)
