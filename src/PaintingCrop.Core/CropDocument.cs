@@ -265,8 +265,6 @@ public sealed class CropDocument : IDisposable
         Source.Dispose();
     }
 
-    // --- Private helpers ---
-
     private ExportFiles ExportQuad(Quad sourceSpaceQuad, string fileName, string? outputDirectory)
     {
         // TrueRectangleStretch or UsePerspectiveFlatten: rectify the full perspective quad.

@@ -4,7 +4,7 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace PaintingCrop.Core;
 
 /// <summary>
-/// Removes warp double lines: any pixel in/near the quad sample's the interior,
+/// Removes warp double lines: any pixel in/near the quad samples the interior,
 /// never the wall color pasted on the background edge.
 /// </summary>
 public static class SliverFill
@@ -62,9 +62,9 @@ public static class SliverFill
                 if (x >= cornerMax && y >= cornerMax && x < w - cornerMax && y < h - cornerMax) continue;
                 var p = new PointD(x + 0.5, y + 0.5);
                 _ = localQuad.DistanceToNearestEdge(p, out int edge);
-                var fixc = edgeFix[edge];
-                if (CloserTo(buf[row + x], wall, fixc))
-                    buf[row + x] = fixc;
+                var fix = edgeFix[edge];
+                if (CloserTo(buf[row + x], wall, fix))
+                    buf[row + x] = fix;
             }
         }
 

@@ -111,7 +111,7 @@ internal static class ColorMath
     }
 
     /// <summary>Median of pixels where mask is nonzero.</summary>
-    public static Rgba32 MedianOfMask(SixLabors.ImageSharp.Image<Rgba32> image, Mask2D mask, int stride = 3)
+    public static Rgba32 MedianOfMask(Image<Rgba32> image, Mask2D mask, int stride = 3)
     {
         var rs = new List<byte>();
         var gs = new List<byte>();

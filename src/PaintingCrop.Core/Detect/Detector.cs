@@ -102,7 +102,7 @@ public static class Detector
         ct.ThrowIfCancellationRequested();
         var fg = BorderFlood.BestForeground(preview.Image);
         var candBounds = fg.Bounds();
-        var candArea = (long)candBounds.Area / (double)(preview.Image.Width * preview.Image.Height);
+        var candArea = candBounds.Area / (double)(preview.Image.Width * preview.Image.Height);
         // A bounding box above 85% of the preview means the foreground reaches the image edges, so
         // the outer shell is peeled first.
         if (candArea > 0.85) fg = BorderFlood.PeelOuterShell(preview.Image, fg, 5184);
@@ -136,8 +136,8 @@ public static class Detector
         var innerPrev = InnerQuadDetector.Find(preview.Image, outerPrev, fg);
         var outer = preview.ToFull(outerPrev);
         var inner = preview.ToFull(innerPrev);
-        var full = (double)preview.FullWidth * preview.FullHeight;
-        var areaRatio = outer.Area / full;
+        var fullArea = (double)preview.FullWidth * preview.FullHeight;
+        var areaRatio = outer.Area / fullArea;
         var nearRect = outer.IsNearRectangle(1.04, 4);
         var strong = outer.HasStrongPerspective(1.08, 8);
         var centered = IsNearCenter(outer, preview.FullWidth, preview.FullHeight);

@@ -8,7 +8,7 @@ namespace PaintingCrop.Core.Detect;
 public sealed class Preview
 {
     public Image<Rgba32> Image { get; }
-    /// <summary>Previewwidth = FullWidth x Scale. Less than 1 means downscaled.</summary>
+    /// <summary>Preview width = FullWidth x Scale. Less than 1 means downscaled.</summary>
     public double Scale { get; }
     public int FullWidth { get; }
     public int FullHeight { get; }
